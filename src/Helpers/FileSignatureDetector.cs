@@ -294,7 +294,8 @@ namespace FileStorage.Core.Helpers
         private static FileType DetectMpegAudio(ReadOnlySpan<byte> header)
         {
             // This is an 11-bit frame sync: 0xFF, then the top three bits of the next byte set.
-            if (header.Length < 2 || header[0] != 0xFF || (header[1] & 0xE0) != 0xE0)
+            // The UTF-16LE BOM FF FE has them too, and is left to DetectText.
+            if (header.Length < 2 || header[0] != 0xFF || (header[1] & 0xE0) != 0xE0 || Matches(header, 0, Utf16LeBom))
             {
                 return null;
             }

@@ -1,3 +1,4 @@
+using System.Text;
 using FileStorage.Core.Helpers;
 
 namespace FileStorage.Core.Tests;
@@ -15,4 +16,19 @@ public class FileSignatureDetectorTests
         Assert.Equal(new FileSignature("image/png", "png"), signature);
         Assert.Equal(1, stream.Position);
     }
+
+    public static TheoryData<byte[], string> TextRules => new()
+    {
+        { Latin1("\u00FF\u00FEA\0B\0\r\0\n\0"), "txt" },
+        { Latin1("\u00FE\u00FF\0A\0B"), "txt" },
+    };
+
+    [Theory]
+    [MemberData(nameof(TextRules))]
+    public void DetectsText(byte[] content, string extension)
+    {
+        Assert.Equal(extension, FileSignatureDetector.Detect(new MemoryStream(content))?.Extension);
+    }
+
+    private static byte[] Latin1(string text) => Encoding.Latin1.GetBytes(text);
 }
