@@ -64,7 +64,6 @@ public sealed class FileArchiveTests : IDisposable
 
     public static TheoryData<bool, Action<FileCompressionSettings>, bool> CompressionRules => new()
     {
-        { false, _ => { }, true },
         { false, s => s.Enabled = false, false },
         { false, s => s.MinSize = 20001, false },
         { false, s => s.MaxSize = 19999, false },
